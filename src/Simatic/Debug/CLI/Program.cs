@@ -1,5 +1,6 @@
 using AX.Simatic.Monitor.Output;
 using System;
+using System.ComponentModel.DataAnnotations;
 using System.Text.RegularExpressions;
 using AX.Simatic.Monitor.Results.ResultForUserInput.TypeResults;
 using AX.Simatic.Monitor.Results.Watch;
@@ -98,7 +99,7 @@ namespace AX.Simatic.Debug.CLI
             app.OnParsingComplete(a => {
                 _serviceProvider = new ServiceCollection()
                 .AddSingleton<IConsole>(console)
-                .AddSingleton<IDebugSession>(_ => CreateDebugSession(commonOptions.TargetIp, symbolsPath.ParsedValue, commonOptions.Password, commonOptions.Certificate, baseFolder.ParsedValue, remappingPath.ParsedValue, outputFormatting.ParsedValue))
+                .AddSingleton<IDebugSession>(_ => CreateDebugSession(commonOptions.TargetIp, symbolsPath.Value(), commonOptions.Password, commonOptions.Certificate, baseFolder.Value(), remappingPath.Value(), outputFormatting.Value()))
                 .AddSingleton<DebugCli>()
                 .AddLogging(l => l.AddConsole())
                 .BuildServiceProvider();

@@ -132,7 +132,7 @@ namespace AX.Simatic.Debug.CLI.Commands
 				// is still the default Guid and not a job id returned by InstallJobOnPlc.
 				this.Dispose();
 				this.DebugSession.WatchAddCommands.Remove(this);
-				throw new WatchAddCommandFailed(Command + " " + this.Location.Name + " " + this.VariablesAsString, ex);
+				throw new WatchAddCommandFailed(" " + this.Location.Name + " " + this.VariablesAsString, ex);
 			}
 		}
 
