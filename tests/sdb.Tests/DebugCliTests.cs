@@ -131,6 +131,7 @@ namespace AX.Simatic.Debug.CLI.Tests
                 "watch add Conveyor.Run count",
                 "watch add Conveyor.Stop speed",
                 "watch add Mixer.Heat heating",
+                "watch add main.st:11 pressure",
                 "wait Conveyor.Run: count = 42",
                 "wait Conveyor.Stop: speed = 1.5",
                 "wait Mixer.Heat: heating = FALSE",

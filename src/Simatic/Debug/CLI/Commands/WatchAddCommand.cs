@@ -116,7 +116,18 @@ namespace AX.Simatic.Debug.CLI.Commands
 				// The command is added before the install so that the catch block below can remove
 				// it again if the install fails.
 				this.DebugSession.WatchAddCommands.Add(this);
-				this.JobId = this.DebugSession.Watch.InstallJobOnPlc(variableNamesToLocationMaps);
+				try
+				{
+					this.JobId = this.DebugSession.Watch.InstallJobOnPlc(variableNamesToLocationMaps);
+				}
+				catch when (watchCommandsInSameBlock.Any())
+				{
+					// The shared job was uninstalled above, so it is installed again for the other
+					// watch points of the block, which follow this one in the definitions.
+					var jobId = this.DebugSession.Watch.InstallJobOnPlc(variableNamesToLocationMaps.Skip(1).ToList());
+					watchCommandsInSameBlock.ForEach(watchCommand => watchCommand.JobId = jobId);
+					throw;
+				}
 
 				//set JobId to the same block WatchCommands
 				foreach (var watchCommand in watchCommandsInSameBlock)
