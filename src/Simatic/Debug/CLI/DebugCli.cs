@@ -84,7 +84,7 @@ namespace AX.Simatic.Debug.CLI
             }
             finally
             {
-                ((IDisposable)_debugSession)?.Dispose();
+                _debugSession?.Dispose();
             }
         }
 
@@ -122,14 +122,14 @@ namespace AX.Simatic.Debug.CLI
         {
             Console.Error.WriteLine("Disconnecting from PLC...");
 
-            ((IDisposable)_debugSession)?.Dispose();
+            _debugSession?.Dispose();
         }
 
         private void CurrentDomain_ProcessExit(object sender, EventArgs e)
         {
             Console.Error.WriteLine("Quitting Debugger...");
 
-            ((IDisposable)_debugSession)?.Dispose();
+            _debugSession?.Dispose();
         }
     }
 }
