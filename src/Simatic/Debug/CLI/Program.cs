@@ -153,8 +153,7 @@ namespace AX.Simatic.Debug.CLI
             }
             catch (CommandParsingException pex)
             {
-                var errorText = pex.Message;
-                app.Error.WriteLine(errorText);
+                app.Error.WriteLine(pex.Message);
                 // Every failure exits with int.MaxValue, so callers can tell only success from
                 // failure.
                 return int.MaxValue;
