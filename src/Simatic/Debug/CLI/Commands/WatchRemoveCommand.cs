@@ -103,11 +103,11 @@ namespace AX.Simatic.Debug.CLI.Commands
 			if (watchCommandsInSameBlock.Any())
 			{
 				var variableNamesToLocationMaps = this.GenerateVariableNamesToLocationMaps(watchCommandsInSameBlock);
-				var JobId = this.DebugSession.Watch.InstallJobOnPlc(variableNamesToLocationMaps);
+				var jobId = this.DebugSession.Watch.InstallJobOnPlc(variableNamesToLocationMaps);
 				//set JobId to the same block WatchCommands
 				foreach (var watchCommand in watchCommandsInSameBlock)
 				{
-					watchCommand.JobId = JobId;
+					watchCommand.JobId = jobId;
 				}
 			}
 		}
