@@ -18,7 +18,7 @@ namespace AX.Simatic.Debug.CLI.Commands
         {
             Match m = CommandRegexHelpers.SetSourceMappingCommandRegex.Match(userInput);
 
-            // Matching is tried before the help check, so help reaches line 636 only for input the
+            // Matching is tried before the help check, so help is shown only for input the
             // mapping regex rejects, such as a single word or an empty string.
             if (m.Success)
             {
