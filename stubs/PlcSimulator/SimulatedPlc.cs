@@ -97,9 +97,9 @@ namespace Stubs.PlcSimulator
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
             {
-                // The listener was stopped.
+                // The listener was stopped, during an accept or between two.
             }
         }
 
